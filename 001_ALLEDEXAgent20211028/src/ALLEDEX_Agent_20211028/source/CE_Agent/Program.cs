@@ -1,5 +1,5 @@
 using CE_Agent;
-using Brimeto.Empower.Common;
+using Trimble.Empower.Common;
 
 namespace CE_Agent
 {
