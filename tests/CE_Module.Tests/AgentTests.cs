@@ -69,10 +69,12 @@ namespace CE_Module.Tests
         }
 
         [Fact]
-        public void UnsupportedModuleEndsTheAgentCleanly()
+        public void UnsupportedOrRefusedClaimEndsTheAgentCleanly()
         {
             new CE_AgentClass().StartAndMonitorThread(Args(vid: "1234"));
             Assert.Contains("ERROR: Unsupported VID/PID 0x1234/0x0707", Log());
+            new CE_AgentClass().StartAndMonitorThread(Args(token: "0x9999"));
+            Assert.Contains("ClaimModule result: ModuleNotFound", Log());
         }
 
         [Fact]

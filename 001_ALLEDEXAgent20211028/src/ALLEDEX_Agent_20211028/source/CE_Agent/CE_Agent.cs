@@ -279,7 +279,8 @@ namespace CE_Agent
             if (!EstablishConnectionToModMan(verifyString))
             {
                 Logger.Error("ERROR: cannot connect to ModMan server");
-
+                ModManAgent.Dispose();  // not claimed: nothing to release
+                ModManAgent = null;
             }
             else
             {
