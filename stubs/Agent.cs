@@ -55,7 +55,7 @@ namespace Trimble.Empower.Agent
             ModuleLine now = ModManFiles.ReadModules().Find(m => m.Token == token);
             if (now == null)
             {
-                watcher.Dispose();
+                watcher?.Dispose();
                 ModuleDetached?.Invoke(this, EventArgs.Empty);
                 return;
             }

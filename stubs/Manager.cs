@@ -55,9 +55,7 @@ namespace Trimble.Empower.Manager
             }
             modules = nowModules;
 
-            var nowProperties = Directory.Exists(ModManFiles.Folder)
-                ? Directory.GetFiles(ModManFiles.Folder, "bay*.properties").ToDictionary(f => f, ModManFiles.ReadProperties)
-                : new Dictionary<string, Dictionary<string, string>>();
+            var nowProperties = Directory.GetFiles(ModManFiles.Folder, "bay*.properties").ToDictionary(f => f, ModManFiles.ReadProperties);
             foreach (string file in nowProperties.Keys.Union(properties.Keys))
             {
                 nowProperties.TryGetValue(file, out Dictionary<string, string> now);

@@ -59,7 +59,6 @@ namespace Trimble.Empower.StandIn
 
         internal static void WriteProperties(uint bay, Dictionary<string, string> properties)
         {
-            Directory.CreateDirectory(Folder);
             string file = PropertiesFile(bay), temp = Path.ChangeExtension(file, ".tmp");
             File.WriteAllLines(temp, properties.Select(kv => kv.Key + "=" + kv.Value));
             if (File.Exists(file)) File.Replace(temp, file, null); else File.Move(temp, file);
