@@ -17,6 +17,9 @@ namespace CE_Module.Tests
 
         private static string[] Args(string token = "0x1A2B", string vid = "09A6") => new[] { "-t=" + token, "-v=" + vid, "-p=0707", "-s=" + Serial, "-b=1" };
 
+        /// <summary>The receiver's line in modules.txt, in bay 1 with the given state.</summary>
+        private static string Receiver(string state) => "1 1A2B 09A6 0707 " + Serial + " " + state;
+
         private static void SetPort(string functionIndex, string port)
         {
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(PortKey + functionIndex + @"\0000\Device Parameters"))
@@ -44,7 +47,7 @@ namespace CE_Module.Tests
             DeletePorts();
             SetPort("A", "COM5");
             File.Delete(Bays.PropertiesFile(1));
-            Bays.Modules("1 1A2B 09A6 0707 " + Serial + " PoweredOn");
+            Bays.Modules(Receiver("PoweredOn"));
             CE_AgentClass started = agent = new CE_AgentClass();
             var thread = new Thread(() => started.Run(Args()));
             thread.Start();
@@ -61,7 +64,7 @@ namespace CE_Module.Tests
         [Fact]
         public void LaunchArgumentsAreLoggedAndABadValueEndsTheAgent()
         {
-            new CE_AgentClass().StartAndMonitorThread(new[] { "-t=zz", "-v=09A6", "-p=0707", "-s=" + Serial, "-b=1" });
+            new CE_AgentClass().StartAndMonitorThread(Args(token: "zz"));
             Assert.Contains("Parse error: Could not convert string `zz'", Log());
             Assert.True(new CE_AgentClass().ParseCmdLine(Args()));
             Assert.Contains("Token: 0x00001A2B", Log());
@@ -103,9 +106,9 @@ namespace CE_Module.Tests
         public void StateAndPowerEventsAreLoggedAndDetachEndsTheAgent()
         {
             Thread agent = Start(out _);
-            Bays.Modules("1 1A2B 09A6 0707 " + Serial + " PoweredOff");
+            Bays.Modules(Receiver("PoweredOff"));
             Assert.True(Bays.WaitFor(() => Log().Contains("PrePowerOff Event")));
-            Bays.Modules("1 1A2B 09A6 0707 " + Serial + " PoweredOn");
+            Bays.Modules(Receiver("PoweredOn"));
             Assert.True(Bays.WaitFor(() => Log().Contains("PostPowerOn Event")));
             Assert.Contains("State Changing: PoweredOn --> PoweredOff", Log());
             Detach(agent);
