@@ -20,10 +20,10 @@ namespace CE_Module.Tests
         /// <summary>The receiver's line in modules.txt, in bay 1 with the given state.</summary>
         private static string Receiver(string state) => "1 1A2B 09A6 0707 " + Serial + " " + state;
 
-        private static void SetPort(string functionIndex, string port)
+        private static void SetPort(string functionIndex, object value, string name = "PortName")
         {
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(PortKey + functionIndex + @"\0000\Device Parameters"))
-                key.SetValue("PortName", port);
+                key.SetValue(name, value);
         }
 
         private static void DeletePorts()
@@ -100,6 +100,20 @@ namespace CE_Module.Tests
             SetPort("A", "COM7");
             Assert.True(Bays.WaitFor(() => Exported().Contains("Resource.1.Uri=COM7") && Exported().Contains("Radio Com Port=COM7")));
             Detach(agent);
+        }
+
+        [Fact]
+        public void MonitorSeesABinaryValueChange()
+        {
+            SetPort("A", new byte[] { 1 }, "Data");
+            bool changed = false;
+            using (var monitor = new RegistryUtils.RegistryMonitor(RegistryHive.LocalMachine, PortKey + @"A\0000\Device Parameters"))
+            {
+                monitor.RegChanged += (sender, e) => changed = true;
+                monitor.Start();
+                SetPort("A", new byte[] { 2 }, "Data");
+                Assert.True(Bays.WaitFor(() => changed));
+            }
         }
 
         [Fact]

@@ -86,7 +86,7 @@ namespace RegistryUtils
             using (RegistryKey baseKey = RegistryKey.OpenBaseKey(hive, RegistryView.Default))
             using (RegistryKey key = baseKey.OpenSubKey(subKey))
             {
-                return key == null ? null : string.Join("\n", key.GetValueNames().Select(name => name + "=" + key.GetValue(name)));
+                return key == null ? null : string.Join("\n", key.GetValueNames().Select(name => name + "=" + (key.GetValue(name) is Array array ? string.Join("\0", array.Cast<object>()) : key.GetValue(name))));
             }
         }
     }
