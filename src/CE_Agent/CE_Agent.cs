@@ -43,7 +43,7 @@ namespace CE_Agent
         private static string RadioPortNameDefault = CE_AppRes.Strings.DefaultUnknownValue;
 
         private const string NameOfLogFile = @"CE_Agent-log.txt";
-        private const string PathTofLogFile = @"%ProgramData%\Trimble\EMPOWER\Modules\ALLEDEX\Logs";
+        private const string PathToLogFile = @"%ProgramData%\Trimble\EMPOWER\Modules\ALLEDEX\Logs";
         private static readonly log4net.ILog Logger = log4net.LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
         public struct VidPidMap
@@ -85,7 +85,7 @@ namespace CE_Agent
 
         public CE_AgentClass()
         {
-            Logging.ConfigureLogging(PathTofLogFile, NameOfLogFile);
+            Logging.ConfigureLogging(PathToLogFile, NameOfLogFile);
             Logger.Debug("CE_AgentClass constructor");
 
         }
@@ -472,9 +472,9 @@ namespace CE_Agent
                 { "t|token=", "the token used on all communication with the server",
                     (int v) => agentToken = v },
                 { "p|pid=",   "the PID of the module",
-                    v => modulePID = (int) Convert.ToInt32(v, 16) },
+                    v => modulePID = Convert.ToInt32(v, 16) },
                 { "v|vid=",   "the VID of the module",
-                    v => moduleVID = (int) Convert.ToInt32(v, 16) },
+                    v => moduleVID = Convert.ToInt32(v, 16) },
                 { "i|instance=",   "the USB instance",
                     v => usbInstance = v },
                 { "s|serialnumber=",   "the serial number of the module",
@@ -489,7 +489,7 @@ namespace CE_Agent
 
             try
             {
-                List<string> extra = p.Parse(args);
+                p.Parse(args);
             }
             catch (OptionException e)
             {
@@ -517,20 +517,20 @@ namespace CE_Agent
 
         private void ReadComPortName()
         {
-            string cachedComName = string.Empty;
+            string comName = string.Empty;
 
             RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(UsbPortA_RegPath, false);  // True for read/write permissions, false if read only permission.
             if (registryKey != null)
             {
-                cachedComName = (string)registryKey.GetValue("PortName");
+                comName = (string)registryKey.GetValue("PortName");
                 registryKey.Close();
             }
 
             lock (accessLock)
             {
-                if (!string.IsNullOrWhiteSpace(cachedComName) && (String.Compare(RadioPortName, cachedComName) != 0))
+                if (!string.IsNullOrWhiteSpace(comName) && (String.Compare(RadioPortName, comName) != 0))
                 {
-                    RadioPortName = cachedComName;
+                    RadioPortName = comName;
                     ComNameChangeEvent.Set();
                 }
             }
