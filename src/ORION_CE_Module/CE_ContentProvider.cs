@@ -181,7 +181,7 @@ namespace Alledex.Orion.CE
             ModuleFirmwareUpdateCheckFailed?.Invoke();
         }
 
-        public void StartModuleFirmwareDownload(string vi)
+        public void StartModuleFirmwareDownload(string version)
         {
             ModuleFirmwareDownloadFailed?.Invoke();
         }
@@ -191,7 +191,7 @@ namespace Alledex.Orion.CE
             ModuleFirmwareDownloadCancelled?.Invoke();
         }
 
-        public void StartModuleFirmwareInstall(string vi)
+        public void StartModuleFirmwareInstall(string version)
         {
             ModuleFirmwareInstallFailed?.Invoke();
         }
@@ -214,7 +214,7 @@ namespace Alledex.Orion.CE
                 IModuleStatus status = _moduleManager.GetModuleStatus(_moduleBayIndex);
                 Dictionary<string, string> modulePropertiesKvp = _moduleManager.GetProperties(_moduleBayIndex);
 
-                CE_Properties thisCE_Props = new CE_Properties();
+                CE_Properties thisCE_Props;
                 ExtractProperties(status, modulePropertiesKvp, out thisCE_Props);
 
                 if (!CompareProperties(thisCE_Props, _CE_Properties))
@@ -242,7 +242,7 @@ namespace Alledex.Orion.CE
                 IModuleStatus status = _moduleManager.GetModuleStatus(_moduleBayIndex);
                 Dictionary<string, string> modulePropertiesKvp = _moduleManager.GetProperties(_moduleBayIndex);
 
-                CE_Properties thisCE_Props = new CE_Properties();
+                CE_Properties thisCE_Props;
                 ExtractProperties(status, modulePropertiesKvp, out thisCE_Props);
 
                 if (!CompareProperties(thisCE_Props, _CE_Properties))
